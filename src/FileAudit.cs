@@ -40,7 +40,7 @@ public sealed class FileAudit : IAudit
                     timeKind = user.TimeKind,
                     detailTime = user.DetailTime
                 }
-            }) + Environment.NewLine);
+            }, UserResult.AuditJson) + Environment.NewLine);
         }
         // The callback runs outside the lock, so a slow handler does not hold up other writers.
         try
@@ -48,7 +48,7 @@ public sealed class FileAudit : IAudit
             // 표시는 파일 기록 이후에만 실행하며, 콜백 실패는 원인 기록을 유지합니다.
             ResultWritten?.Invoke(
                 user,
-                UserResult.SafeDetail(JsonSerializer.Serialize(new { time = timestamp, kind, data })));
+                UserResult.SafeDetail(JsonSerializer.Serialize(new { time = timestamp, kind, data }, UserResult.AuditJson)));
         }
         catch (Exception ex)
         {

@@ -180,7 +180,7 @@ static class DisplayTests
         Check("PM marker", new UserResult(time.AddHours(4), "요청", "", "").Line().StartsWith("오후 3:42:08"));
         foreach (var kind in new[] { "single-release-intent", "delete-intent", "restore-intent", "connection-create-intent" }) Check(kind + " request", UserResult.FromAudit(time, kind, new { }).State == "요청");
         foreach (var kind in new[] { "spooler-observation", "release-timeout", "queue-held-after-experiment", "delete-requested" }) Check(kind + " not paper complete", UserResult.FromAudit(time, kind, new { }).State == "확인대기");
-        Check("reuse lookup failure not success", UserResult.FromAudit(time, "connection-result", new { detail = "기존 연결 조회 오류: denied" }).State == "확인대기");
+        Check("reuse lookup failure not success", UserResult.FromAudit(time, "connection-result", new { health = "기존 연결 조회 오류: denied" }).State == "확인대기");
         Check("restore requires confirmed event", UserResult.FromAudit(time, "restored", new { }).State == "복구");
         Check("operator save is record only", UserResult.FromAudit(time, "operator-observation", new { }).Message.Contains("자동 출력 판정이 아닙니다"));
         Check("secrets hidden", !UserResult.SafeDetail("token=abc password:def secret=123").Contains("abc"));
@@ -192,7 +192,7 @@ static class DisplayTests
         // written.
         using var doc = System.Text.Json.JsonDocument.Parse(File.ReadLines(audit.Path).Last());
         Check("raw diagnostic contract retained", doc.RootElement.GetProperty("kind").GetString() == "delete-requested" && doc.RootElement.GetProperty("data").GetProperty("id").GetInt32() == 123);
-        Check("human and raw state agree", doc.RootElement.GetProperty("userResult").GetProperty("State").GetString() == "확인대기");
+        Check("human and raw state agree", doc.RootElement.GetProperty("result").GetProperty("state").GetString() == "확인대기");
         // Writes a pass and fail summary; the return value is 0 only when every check passed.
         File.WriteAllText(path, System.Text.Json.JsonSerializer.Serialize(new { Total = checks.Count, Passed = checks.Count - failed, Failed = failed, checks }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
         return failed == 0 ? 0 : 1;

@@ -40,7 +40,7 @@ public static class LanRange
     }
     public static LanAdapter[] Adapters() => NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback)
         .SelectMany(n => n.GetIPProperties().UnicastAddresses.Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork && !u.Address.ToString().StartsWith("169.254."))
-            .Select(u => new LanAdapter(n.Name, u.Address.ToString(), u.PrefixLength, n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && g.Address.ToString() != "0.0.0.0"))))
+            .Select(u => new LanAdapter(n.Name, u.Address.ToString(), u.IPv4Mask.GetAddressBytes().Sum(b => Convert.ToString(b, 2).Count(c => c == '1')), n.GetIPProperties().GatewayAddresses.Any(g => g.Address.AddressFamily == AddressFamily.InterNetwork && g.Address.ToString() != "0.0.0.0"))))
         .Where(a => a.Gateway && !a.Name.Contains("Tailscale", StringComparison.OrdinalIgnoreCase))
         .OrderByDescending(a => a.Gateway).ThenBy(a => a.Name).ToArray();
 }

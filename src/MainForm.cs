@@ -398,7 +398,8 @@ internal sealed class MainForm : Form
         // Isolation is rechecked because releasing resumes the whole queue.
         if (!isolated.Checked) throw new InvalidOperationException("시험 격리와 새 제출 중단 체크를 먼저 확인하세요.");
         if (!Confirm($"대상: {activeName}\r\n작업 ID: {job.Id}\r\n이 작업 1건만 있는지 재확인 후 큐 전체를 최대 20초 재개합니다. 새 작업이 들어오면 함께 출력될 위험이 있습니다.\r\n전송 관찰 후 다시 보류하지만, 이미 전송된 문서는 멈추지 못합니다. 실물 시험을 진행합니까?")) return;
-        await Work(() => probe!.ReleaseSingle(job));
+        var isolatedChecked = isolated.Checked;
+        await Work(() => probe!.ReleaseSingle(job, isolatedChecked));
         await RefreshState();
     }
 

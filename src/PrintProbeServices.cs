@@ -14,6 +14,10 @@ namespace ObviNix.PrintProbe;
 public sealed record UserResult(DateTimeOffset At, string State, string Message, string TimeKind)
 {
     static readonly CultureInfo Korean = CultureInfo.GetCultureInfo("ko-KR");
+    /// <summary>
+    /// Audit data is read and written with camelCase names, whatever the writer's casing.
+    /// </summary>
+    internal static readonly JsonSerializerOptions AuditJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
     public DateTimeOffset KoreanAt => At.ToOffset(TimeSpan.FromHours(9));
     public string Header => KoreanAt.ToString("yyyy년 M월 d일", Korean) + " · 한국 시간";
     public string DetailTime => KoreanAt.ToString("yyyy-MM-dd HH:mm:ss.fff zzz", CultureInfo.InvariantCulture);
@@ -31,7 +35,7 @@ public sealed record UserResult(DateTimeOffset At, string State, string Message,
 
     public static UserResult FromAudit(DateTimeOffset at, string kind, object data)
     {
-        var e = JsonSerializer.SerializeToElement(data);
+        var e = JsonSerializer.SerializeToElement(data, AuditJson);
         // A missing or null "health" counts as no query error.
         var queryError = kind is "connection-result" && e.TryGetProperty("health", out var h)
                          && (h.GetString() ?? "").StartsWith("기존 연결 조회 오류", StringComparison.Ordinal);

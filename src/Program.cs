@@ -26,7 +26,7 @@ static class Program
                     // Save runs on a pool thread so file I/O does not block the dialog. The exit
                     // code is 0 only when the dialog closes with OK.
                     PrinterSettings settings = PrinterSettings.Local();
-                    using TargetDialog dialog = new(settings.Read(), next => Task.Run(() => settings.Save(next)), settings.SettingsPath);
+                    using TargetDialog dialog = new(settings.Read(), next => Task.Run(() => settings.Save(next)), settings.SettingsPath, false);
                     return dialog.ShowDialog() == DialogResult.OK ? 0 : 1;
                 }
                 finally { settingsLock.ReleaseMutex(); }
@@ -87,7 +87,7 @@ static class Program
             }
             if (args.Length == 2 && args[0] == "--ui-smoke")
             {
-                using MainForm form = new(testMode: true);
+                using MainForm form = new(demo: true);
                 form.Show();
                 // DoEvents lets the form lay out and paint before it is captured.
                 Application.DoEvents();
@@ -98,8 +98,7 @@ static class Program
                 form.Close();
 
                 using TargetDialog target = new(new PrinterTarget(
-                    "Lpr", "", "203.0.113.10", 515, "", "ObviNix LPR", true, "", false),
-                    testMode: true);
+                    "Lpr", "", "203.0.113.10", 515, "", "ObviNix LPR", true, "", false));
                 target.Show();
                 Application.DoEvents();
                 // Sibling file names come from ChangeExtension. For example, shots/ui.png gives
@@ -109,7 +108,7 @@ static class Program
                 target.DrawToBitmap(targetBitmap, new Rectangle(0, 0, targetBitmap.Width, targetBitmap.Height));
                 targetBitmap.Save(Path.ChangeExtension(args[1], ".target.png"));
                 target.Close();
-                using DiscoveryDialog review = new(testMode: true);
+                using DiscoveryDialog review = new(demo: true);
                 review.Show();
                 Application.DoEvents();
                 UiReview.Capture(review, Path.ChangeExtension(args[1], ".network-review.png"));

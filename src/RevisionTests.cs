@@ -141,6 +141,16 @@ internal static partial class RevisionTests
     }
 
     /// <summary>
+    /// Returns the exception of type T that the action throws; anything else fails the check.
+    /// </summary>
+    private static T Reject<T>(Action action) where T : Exception
+    {
+        try { action(); }
+        catch (T expected) { return expected; }
+        throw new Exception("expected " + typeof(T).Name);
+    }
+
+    /// <summary>
     /// Each FailAfter flag arms read failures only after the matching pause or resume call.
     /// </summary>
     private sealed class Queue : IPrinterBackend
