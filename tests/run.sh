@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # The project's test command: builds PrintProbe, then runs one test a job through the program as
-# it starts, under Xvfb. Ends with the line "N passed, N failed"; exits 1 when any failed.
+# it starts, under Xvfb, with the Windows stand-ins of stubs/. Ends with "N passed, N failed".
 set -u
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a -s "-screen 0 1400x1000x24" bash "$0" "$@"
@@ -8,21 +8,29 @@ cd "$ROOT"
 dotnet build src -o build -nologo -v q >/tmp/printprobe-build.log 2>&1 || { cat /tmp/printprobe-build.log; echo "0 passed, 1 failed"; exit 1; }
 T=$(mktemp -d) PASS=0 FAIL=0
 
-check() { # check NAME FUNCTION: runs the function in a subshell, its output kept for a failure
-    if ( set -e; "$2" ) >"$T/$2.log" 2>&1; then PASS=$((PASS + 1)); echo "ok   $1 $(grep '^#' "$T/$2.log" | tail -n1)"
+check() { # check NAME FUNCTION: runs the function with errexit, its output kept for a failure
+    [[ "$2" == ${ONLY:-*} ]] || return 0
+    ( set -eE; trap 'echo "failed: $BASH_COMMAND"' ERR; "$2" ) >"$T/$2.log" 2>&1
+    if [ $? -eq 0 ]; then PASS=$((PASS + 1)); echo "ok   $1 $(grep '^#' "$T/$2.log" | tail -n1)"
     else FAIL=$((FAIL + 1)); echo "FAIL $1"; tail -n 25 "$T/$2.log" | sed 's/^/     /'; fi
+    pkill -f "$T/" || true
 }
 wait_for() { # wait_for SECONDS COMMAND...: polls the command every 0.2 s
     local end=$((SECONDS + $1)); shift
     until "$@" >/dev/null 2>&1; do [ $SECONDS -lt $end ] || { echo "timed out: $*"; return 1; }; sleep 0.2; done
 }
-press() { # press BUTTON: clicks the first window with that name (Mono gives each button its own)
-    wait_for 30 xdotool search --onlyvisible --name "^$1\$"
-    xdotool mousemove --window "$(xdotool search --onlyvisible --name "^$1\$" | head -1)" 5 5 click 1
+win() { # win PATTERN: the first window whose name (UTF-8) fits the glob; Mono gives each control one
+    local w; for w in $(xdotool search --name . 2>/dev/null); do
+        [[ "$(xdotool getwindowname "$w" 2>/dev/null)" == $1 ]] && { echo "$w"; return 0; }; done; return 1
 }
-json() { # json FILE EXPRESSION: prints the Python expression over the file's JSON as d
-    python3 -c 'import json,sys; d=json.load(open(sys.argv[1])); r=eval(sys.argv[2]); print(r if not isinstance(r,bool) else ""); sys.exit(r is False)' "$1" "$2"
+press() { # press PATTERN [X Y]: waits for the window and clicks it, at X Y from its corner
+    wait_for 30 win "$1"; xdotool mousemove --window "$(win "$1")" -- "${2:-5}" "${3:-8}" click 1
 }
+json() { # json FILE EXPRESSION: fails unless the Python expression over the file's JSON (d) holds
+    python3 -c 'import json,sys; d=json.load(open(sys.argv[1])); r=eval(sys.argv[2]); print(r); sys.exit(r is False)' "$1" "$2"
+}
+lacks() { ! grep -q "$@"; }
+exits_1() { local rc=0; "$@" || rc=$?; [ $rc -eq 1 ]; }
 
 report_mode() { # the program's own checks: exit 0 and a report with no failure
     timeout 300 mono build/PrintProbe.exe "--$1" "$T/$1.json"
@@ -35,15 +43,112 @@ revision_test() { report_mode revision-test; }
 display_test() { report_mode display-test; }
 unsupported_argument() { # an error dialog, answered No, then exit code 1
     timeout 120 mono build/PrintProbe.exe --unsupported & local app=$!
-    press No
-    local rc=0; wait $app || rc=$?; [ $rc -eq 1 ]
+    press No; exits_1 wait $app
 }
 ui_smoke() { # the demo windows captured, exit 0, and every PNG it names written
-    timeout 300 mono build/PrintProbe.exe --ui-smoke "$T/shots/ui.png" || return 1
+    timeout 300 mono build/PrintProbe.exe --ui-smoke "$T/shots/ui.png"
     for f in ui ui.target ui.network ui-100-tab1 ui.target-review-150-tab1 ui.network-review-125-tab1; do
         file "$T/shots/$f.png" | grep -q "PNG image"; done
 }
 mkdir -p "$T/shots"
+
+# The print spooler stand-in: stubs/printprobe starts the program with it.
+ISOLATED="시험 큐를 격리했고 다른 프로그램·자리의 새 인쇄 제출을 중단했습니다."
+PRINTER="printer|Test Printer|Generic Driver|USB001"
+job_line() { echo "job|Test Printer|$1|doc$1.pdf|kim|${2:-0}|3|4096|2026-12-14T10:00:0${1}Z|2|2|1"; }
+add_job() { flock "$D/state.txt" sh -c "echo '$(job_line "$@")' >> '$D/state.txt'"; }
+state() { D=$T/$1; shift; mkdir -p "$D"; printf '%s\n' "$@" > "$D/state.txt"; }
+app() { # app NAME STATE-LINES...: a fresh copy of the build in $T/NAME, started through the stand-ins
+    D=$T/$1; cp -r build "$D"; rm -rf "$D/logs"; state "$@"
+    SPOOLER_STATE=$D/state.txt PRINTPROBE_EXE=$D/PrintProbe.exe stubs/printprobe >"$D/out.log" 2>&1 &
+    wait_for 60 win "*프린터 목록*"
+}
+audit() { wait_for 30 grep -q "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
+no_audit() { lacks "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
+audit_data() { # audit_data KIND EXPRESSION: the Python expression over the last KIND entry's data (d)
+    python3 -c 'import json,sys,glob
+e=[json.loads(l) for f in glob.glob(sys.argv[1]+"/logs/probe-*.jsonl") for l in open(f)]
+k=[x["kind"] for x in e]; d=[x["data"] for x in e if x["kind"]==sys.argv[2]][-1]; sys.exit(not eval(sys.argv[3]))' "$D" "$1" "$2"
+}
+session() { # the main window on one empty printer, its queue held through the box and a Yes
+    app "$1" "$PRINTER|0"; press "$ISOLATED"; press "1 빈 큐 보류 시작"; press Yes; audit hold-confirmed
+}
+select_first_job() { # refreshes until N jobs are listed and selects the first row
+    press "상태 조회"; wait_for 20 win "*대기 $1건*"; press "1 빈 큐 보류 시작" 60 112
+}
+no_win() { ! win "$1"; }
+refused() { wait_for 30 win "작업 결과"; press No; wait_for 30 no_win "작업 결과"; } # an error dialog
+second_tab() { press "1 빈 큐 보류 시작" 250 -38; }
+
+printer_list_and_state() { # jobs 1, 2
+    app list "$PRINTER|1" "$(job_line 1)" "$(job_line 2)" "printer|Zeta Printer|Other Driver|LPT1:|0"
+    win "*프린터 목록 2개*"
+    press "상태 조회"; wait_for 20 win "*큐 보류 상태 · 대기 2건*"
+    echo "printer|Another Printer|Other Driver|LPT2:|0" >> "$D/state.txt"
+    press "목록 다시 읽기"; wait_for 20 win "*프린터 목록 3개*"
+}
+hold_empty_queue() { session hold; grep -qx "$PRINTER|1" "$D/state.txt"; }
+single_job_release() {
+    session release; add_job 7; select_first_job 1
+    press "2 단일 작업 출력 시험"; press Yes; audit queue-held-after-experiment
+    grep -qx "$PRINTER|1" "$D/state.txt"; lacks "^job" "$D/state.txt"
+    audit_data single-release-intent 'd["id"] == 7 and (d["pages"], d["colorMode"], d["duplex"], d["copies"]) == (3, "컬러", "양면 긴변", "1")'
+    audit_data queue-held-after-experiment 'k[-4:] == ["single-release-intent", "queue-resumed-experimental", "spooler-observation", "queue-held-after-experiment"]'
+}
+cancel_job() {
+    session cancel; add_job 1; add_job 2; select_first_job 2
+    press "선택 작업 취소"; press Yes; audit delete-requested
+    lacks "^job|Test Printer|1|" "$D/state.txt"; grep -q "^job|Test Printer|2|" "$D/state.txt"
+}
+hold_again() { # after the queue was resumed outside the program
+    session again; sed -i "s/^$PRINTER|1\$/$PRINTER|0/" "$D/state.txt"
+    press "큐 다시 보류"; audit hold-again-confirmed; grep -qx "$PRINTER|1" "$D/state.txt"
+}
+restore_empty_queue() {
+    session restore; press "빈 큐 원상 복구"; press Yes; audit restored; grep -qx "$PRINTER|0" "$D/state.txt"
+}
+save_observation() {
+    session observe; second_tab
+    press "승인 전 종이가 나오지 않음을 직접 확인"; press "승인 후 실제 출력과 옵션을 직접 확인"
+    press "승인 후 실제 출력과 옵션을 직접 확인" 100 60; xdotool type "paper ok"
+    press "관찰 결과 저장"; audit operator-observation
+    audit_data operator-observation 'd["notes"] == "paper ok" and d["noOutputReported"] and d["physicalOutputReported"] and d["status"] == 1'
+}
+open_log_folder() {
+    app logs "$PRINTER|0"; second_tab; press "로그 폴더 열기"
+    wait_for 20 grep -qx "explorer.exe: $D/logs" "$D/out.log"; grep -q "probe-.*\.jsonl" "$D/out.log"
+}
+details_views() { # the status details, and an error dialog's details
+    app details "$PRINTER|0"; press "상태 조회"; wait_for 20 win "*대기 0건*"
+    press "자세히 보기" 5 50; wait_for 20 win "*상세 기술 시각*" # Mono: a click off the link text
+    pkill -f "$D/"; app details-error "$PRINTER|0"; press "1 빈 큐 보류 시작"; press Yes
+    wait_for 20 win "*거절*InvalidOperationException: 시험 큐 격리*"
+}
+refusals_before_start() { # no isolation box; a job in the queue; a paused queue
+    app refuse-start "$PRINTER|0" "$(job_line 1 1)"; press "1 빈 큐 보류 시작"; refused
+    press "$ISOLATED"; press "1 빈 큐 보류 시작"; press Yes; refused
+    grep -qx "$PRINTER|0" "$D/state.txt"; grep -q "^job" "$D/state.txt"
+    sed -i "/^job/d; s/|0\$/|1/" "$D/state.txt"; press "1 빈 큐 보류 시작"; press Yes; refused
+    grep -qx "$PRINTER|1" "$D/state.txt"; no_audit hold-intent
+}
+refusals_in_session() { # release with two jobs; restore with jobs left
+    session refuse-session; add_job 1; add_job 2; select_first_job 2
+    press "2 단일 작업 출력 시험"; press Yes; refused; no_audit single-release-intent
+    press "빈 큐 원상 복구"; press Yes; refused; no_audit restore-intent
+    grep -qx "$PRINTER|1" "$D/state.txt"; [ "$(grep -c "^job" "$D/state.txt")" -eq 2 ]
+}
+inspect() { # job 15: a printer the stand-in cannot open becomes an error entry
+    state inspect "$PRINTER|1" "$(job_line 1)" "$(job_line 2)" "printer|Zeta Printer|Other Driver|LPT1:|0" "printer|Locked Printer|Other Driver|COM1:|0|denied"
+    SPOOLER_STATE=$D/state.txt timeout 60 stubs/printprobe --inspect "$D/out.json"
+    json "$D/out.json" '[(p["name"], p.get("paused"), p.get("jobs"), "error" in p) for p in d] == [("Locked Printer", None, None, True), ("Test Printer", True, 2, False), ("Zeta Printer", False, 0, False)]'
+}
+discover_shares() { # job 17
+    state shares "share|192.0.2.10|Counter|Counter Driver" "share|192.0.2.10|Office|Office Driver" "share|192.0.2.11|Other|X"
+    SPOOLER_STATE=$D/state.txt timeout 60 stubs/printprobe --discover-shares 192.0.2.10 "$D/ok.json"
+    json "$D/ok.json" 'd["Error"] is None and sorted((p["SharePath"], p["Driver"]) for p in d["Printers"]) == [(r"\\192.0.2.10\Counter", "Counter Driver"), (r"\\192.0.2.10\Office", "Office Driver")]'
+    exits_1 env SPOOLER_STATE="$D/state.txt" timeout 60 stubs/printprobe --discover-shares counter-pc "$D/bad.json"
+    json "$D/bad.json" 'd["Printers"] == [] and "IPv4" in d["Error"]'
+}
 
 check "--self-test" self_test
 check "--settings-test" settings_test
@@ -51,6 +156,19 @@ check "--revision-test" revision_test
 check "--display-test" display_test
 check "unsupported argument: error dialog, exit 1" unsupported_argument
 check "--ui-smoke writes its PNGs" ui_smoke
+check "printer list and queue state" printer_list_and_state
+check "hold an empty queue" hold_empty_queue
+check "single-job release" single_job_release
+check "cancel the selected job" cancel_job
+check "hold the queue again" hold_again
+check "restore the empty queue" restore_empty_queue
+check "save the operator's observation" save_observation
+check "open the log folder" open_log_folder
+check "details views" details_views
+check "refusals before a session" refusals_before_start
+check "refusals in a session" refusals_in_session
+check "--inspect" inspect
+check "--discover-shares" discover_shares
 
 echo "$PASS passed, $FAIL failed"
 [ $FAIL -eq 0 ]
