@@ -12,24 +12,41 @@ check() { # check NAME FUNCTION: runs the function with errexit, its output kept
     [[ "$2" == ${ONLY:-*} ]] || return 0
     ( set -eE; trap 'echo "failed: $BASH_COMMAND"' ERR; "$2" ) >"$T/$2.log" 2>&1
     if [ $? -eq 0 ]; then PASS=$((PASS + 1)); echo "ok   $1 $(grep '^#' "$T/$2.log" | tail -n1)"
-    else FAIL=$((FAIL + 1)); echo "FAIL $1"; tail -n 25 "$T/$2.log" | sed 's/^/     /'; fi
+    else FAIL=$((FAIL + 1)); echo "FAIL $1 (screen: $T/$2.png)"; import -window root "$T/$2.png"
+        tail -n 25 "$T/$2.log" | sed 's/^/     /'; fi
     pkill -f "$T/" || true
 }
 wait_for() { # wait_for SECONDS COMMAND...: polls the command every 0.2 s
     local end=$((SECONDS + $1)); shift
     until "$@" >/dev/null 2>&1; do [ $SECONDS -lt $end ] || { echo "timed out: $*"; return 1; }; sleep 0.2; done
 }
-win() { # win PATTERN: the first window whose name (UTF-8) fits the glob; Mono gives each control one
-    local w; for w in $(xdotool search --name . 2>/dev/null); do
-        [[ "$(xdotool getwindowname "$w" 2>/dev/null)" == $1 ]] && { echo "$w"; return 0; }; done; return 1
+win() { # win PATTERN: the first shown window whose name fits the glob; Mono gives each control one.
+    # One xwininfo call a look: many short X connections make Xvfb refuse some.
+    local w; for w in $(xwininfo -root -tree | python3 -c 'import fnmatch, re, sys
+for i, n in re.findall(r"(0x[0-9a-f]+) \"(.*?)\": \(", sys.stdin.read(), re.S):
+    if fnmatch.fnmatchcase(n, sys.argv[1]): print(i)' "$1"); do
+        xwininfo -id "$w" | grep -q IsViewable && { echo "$w"; return 0; }; done; return 1
 }
 press() { # press PATTERN [X Y]: waits for the window and clicks it, at X Y from its corner
     wait_for 30 win "$1"; xdotool mousemove --window "$(win "$1")" -- "${2:-5}" "${3:-8}" click 1
+}
+act() { # act BUTTON CONDITION...: clicks until the condition holds (a click is lost while it works)
+    local try; for try in 1 2 3 4 5; do press "$1"; wait_for 4 "${@:2}" && return 0; done; return 1
 }
 json() { # json FILE EXPRESSION: fails unless the Python expression over the file's JSON (d) holds
     python3 -c 'import json,sys; d=json.load(open(sys.argv[1])); r=eval(sys.argv[2]); print(r); sys.exit(r is False)' "$1" "$2"
 }
 lacks() { ! grep -q "$@"; }
+connected() { # the process ended, or it (or its child) holds a socket: its X connection
+    ! kill -0 "$1" 2>/dev/null || ls -l "/proc/$1/fd" /proc/$(pgrep -P "$1" || echo 0)/fd 2>/dev/null | grep -q "socket:"
+}
+launch() { # launch LOG COMMAND...: starts it in the background and waits for its X connection;
+    # Xvfb now and then refuses a client that connects while another does, so it tries again.
+    local try; for try in 1 2 3; do
+        "${@:2}" >"$1" 2>&1 & APP=$!
+        wait_for 60 connected $APP; grep -q "Could not open display" "$1" || return 0
+    done
+}
 exits_1() { local rc=0; "$@" || rc=$?; [ $rc -eq 1 ]; }
 
 report_mode() { # the program's own checks: exit 0 and a report with no failure
@@ -42,8 +59,8 @@ settings_test() { report_mode settings-test; }
 revision_test() { report_mode revision-test; }
 display_test() { report_mode display-test; }
 unsupported_argument() { # an error dialog, answered No, then exit code 1
-    timeout 120 mono build/PrintProbe.exe --unsupported & local app=$!
-    press No; exits_1 wait $app
+    launch "$T/unsupported.log" timeout 120 mono build/PrintProbe.exe --unsupported
+    press No; exits_1 wait $APP
 }
 ui_smoke() { # the demo windows captured, exit 0, and every PNG it names written
     timeout 300 mono build/PrintProbe.exe --ui-smoke "$T/shots/ui.png"
@@ -60,10 +77,10 @@ add_job() { flock "$D/state.txt" sh -c "echo '$(job_line "$@")' >> '$D/state.txt
 state() { D=$T/$1; shift; mkdir -p "$D"; printf '%s\n' "$@" > "$D/state.txt"; }
 app() { # app NAME STATE-LINES...: a fresh copy of the build in $T/NAME, started through the stand-ins
     D=$T/$1; cp -r build "$D"; rm -rf "$D/logs"; state "$@"
-    SPOOLER_STATE=$D/state.txt PRINTPROBE_EXE=$D/PrintProbe.exe stubs/printprobe >"$D/out.log" 2>&1 &
+    launch "$D/out.log" env SPOOLER_STATE="$D/state.txt" PRINTPROBE_EXE="$D/PrintProbe.exe" stubs/printprobe
     wait_for 60 win "*프린터 목록*"
 }
-audit() { wait_for 30 grep -q "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
+audit() { wait_for 20 grep -q "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
 no_audit() { lacks "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
 audit_data() { # audit_data KIND EXPRESSION: the Python expression over the last KIND entry's data (d)
     python3 -c 'import json,sys,glob
@@ -71,7 +88,7 @@ e=[json.loads(l) for f in glob.glob(sys.argv[1]+"/logs/probe-*.jsonl") for l in 
 k=[x["kind"] for x in e]; d=[x["data"] for x in e if x["kind"]==sys.argv[2]][-1]; sys.exit(not eval(sys.argv[3]))' "$D" "$1" "$2"
 }
 session() { # the main window on one empty printer, its queue held through the box and a Yes
-    app "$1" "$PRINTER|0"; press "$ISOLATED"; press "1 빈 큐 보류 시작"; press Yes; audit hold-confirmed
+    app "$1" "$PRINTER|0"; press "$ISOLATED"; act "1 빈 큐 보류 시작" win Yes; press Yes; audit hold-confirmed
 }
 select_first_job() { # refreshes until N jobs are listed and selects the first row
     press "상태 조회"; wait_for 20 win "*대기 $1건*"; press "1 빈 큐 보류 시작" 60 112
@@ -90,33 +107,32 @@ printer_list_and_state() { # jobs 1, 2
 hold_empty_queue() { session hold; grep -qx "$PRINTER|1" "$D/state.txt"; }
 single_job_release() {
     session release; add_job 7; select_first_job 1
-    press "2 단일 작업 출력 시험"; press Yes; audit queue-held-after-experiment
+    act "2 단일 작업 출력 시험" win Yes; press Yes; audit queue-held-after-experiment
     grep -qx "$PRINTER|1" "$D/state.txt"; lacks "^job" "$D/state.txt"
     audit_data single-release-intent 'd["id"] == 7 and (d["pages"], d["colorMode"], d["duplex"], d["copies"]) == (3, "컬러", "양면 긴변", "1")'
     audit_data queue-held-after-experiment 'k[-4:] == ["single-release-intent", "queue-resumed-experimental", "spooler-observation", "queue-held-after-experiment"]'
 }
 cancel_job() {
     session cancel; add_job 1; add_job 2; select_first_job 2
-    press "선택 작업 취소"; press Yes; audit delete-requested
+    act "선택 작업 취소" win Yes; press Yes; audit delete-requested
     lacks "^job|Test Printer|1|" "$D/state.txt"; grep -q "^job|Test Printer|2|" "$D/state.txt"
 }
 hold_again() { # after the queue was resumed outside the program
     session again; sed -i "s/^$PRINTER|1\$/$PRINTER|0/" "$D/state.txt"
-    press "큐 다시 보류"; audit hold-again-confirmed; grep -qx "$PRINTER|1" "$D/state.txt"
+    act "큐 다시 보류" audit hold-again-confirmed; grep -qx "$PRINTER|1" "$D/state.txt"
 }
 restore_empty_queue() {
-    session restore; press "빈 큐 원상 복구"; press Yes; audit restored; grep -qx "$PRINTER|0" "$D/state.txt"
+    session restore; act "빈 큐 원상 복구" win Yes; press Yes; audit restored; grep -qx "$PRINTER|0" "$D/state.txt"
 }
 save_observation() {
     session observe; second_tab
     press "승인 전 종이가 나오지 않음을 직접 확인"; press "승인 후 실제 출력과 옵션을 직접 확인"
     press "승인 후 실제 출력과 옵션을 직접 확인" 100 60; xdotool type "paper ok"
-    press "관찰 결과 저장"; audit operator-observation
+    act "관찰 결과 저장" audit operator-observation
     audit_data operator-observation 'd["notes"] == "paper ok" and d["noOutputReported"] and d["physicalOutputReported"] and d["status"] == 1'
 }
 open_log_folder() {
-    app logs "$PRINTER|0"; second_tab; press "로그 폴더 열기"
-    wait_for 20 grep -qx "explorer.exe: $D/logs" "$D/out.log"; grep -q "probe-.*\.jsonl" "$D/out.log"
+    app logs "$PRINTER|0"; second_tab; act "로그 폴더 열기" grep -qx "explorer.exe: $D/logs" "$D/out.log" grep -q "probe-.*\.jsonl" "$D/out.log"
 }
 details_views() { # the status details, and an error dialog's details
     app details "$PRINTER|0"; press "상태 조회"; wait_for 20 win "*대기 0건*"
@@ -126,15 +142,15 @@ details_views() { # the status details, and an error dialog's details
 }
 refusals_before_start() { # no isolation box; a job in the queue; a paused queue
     app refuse-start "$PRINTER|0" "$(job_line 1 1)"; press "1 빈 큐 보류 시작"; refused
-    press "$ISOLATED"; press "1 빈 큐 보류 시작"; press Yes; refused
+    press "$ISOLATED"; act "1 빈 큐 보류 시작" win Yes; press Yes; refused
     grep -qx "$PRINTER|0" "$D/state.txt"; grep -q "^job" "$D/state.txt"
-    sed -i "/^job/d; s/|0\$/|1/" "$D/state.txt"; press "1 빈 큐 보류 시작"; press Yes; refused
+    sed -i "/^job/d; s/|0\$/|1/" "$D/state.txt"; act "1 빈 큐 보류 시작" win Yes; press Yes; refused
     grep -qx "$PRINTER|1" "$D/state.txt"; no_audit hold-intent
 }
 refusals_in_session() { # release with two jobs; restore with jobs left
     session refuse-session; add_job 1; add_job 2; select_first_job 2
-    press "2 단일 작업 출력 시험"; press Yes; refused; no_audit single-release-intent
-    press "빈 큐 원상 복구"; press Yes; refused; no_audit restore-intent
+    act "2 단일 작업 출력 시험" win Yes; press Yes; refused; no_audit single-release-intent
+    act "빈 큐 원상 복구" win Yes; press Yes; refused; no_audit restore-intent
     grep -qx "$PRINTER|1" "$D/state.txt"; [ "$(grep -c "^job" "$D/state.txt")" -eq 2 ]
 }
 inspect() { # job 15: a printer the stand-in cannot open becomes an error entry
