@@ -5,7 +5,8 @@ set -u
 ROOT=$(cd "$(dirname "$0")/.." && pwd)
 [ -n "${DISPLAY:-}" ] || exec xvfb-run -a -s "-screen 0 1400x1000x24" bash "$0" "$@"
 cd "$ROOT"
-dotnet build src -o build -nologo -v q >/tmp/printprobe-build.log 2>&1 || { cat /tmp/printprobe-build.log; echo "0 passed, 1 failed"; exit 1; }
+{ dotnet build src -o build -nologo -v q && { [ -x stubs/lib/pwsh/pwsh ] ||
+    dotnet tool install --tool-path stubs/lib/pwsh PowerShell --version 7.6.10; }; } >/tmp/printprobe-build.log 2>&1 || { cat /tmp/printprobe-build.log; echo "0 passed, 1 failed"; exit 1; }
 T=$(mktemp -d) PASS=0 FAIL=0
 
 check() { # check NAME FUNCTION: runs the function with errexit, its output kept for a failure
@@ -37,6 +38,7 @@ json() { # json FILE EXPRESSION: fails unless the Python expression over the fil
     python3 -c 'import json,sys; d=json.load(open(sys.argv[1])); r=eval(sys.argv[2]); print(r); sys.exit(r is False)' "$1" "$2"
 }
 lacks() { ! grep -q "$@"; }
+ended() { ! kill -0 "$1" 2>/dev/null; }
 connected() { # the process ended, or it (or its child) holds a socket: its X connection
     ! kill -0 "$1" 2>/dev/null || ls -l "/proc/$1/fd" /proc/$(pgrep -P "$1" || echo 0)/fd 2>/dev/null | grep -q "socket:"
 }
@@ -75,11 +77,9 @@ PRINTER="printer|Test Printer|Generic Driver|USB001"
 job_line() { echo "job|Test Printer|$1|doc$1.pdf|kim|${2:-0}|3|4096|2026-12-14T10:00:0${1}Z|2|2|1"; }
 add_job() { flock "$D/state.txt" sh -c "echo '$(job_line "$@")' >> '$D/state.txt'"; }
 state() { D=$T/$1; shift; mkdir -p "$D"; printf '%s\n' "$@" > "$D/state.txt"; }
-app() { # app NAME STATE-LINES...: a fresh copy of the build in $T/NAME, started through the stand-ins
-    D=$T/$1; cp -r build "$D"; rm -rf "$D/logs"; state "$@"
-    launch "$D/out.log" env SPOOLER_STATE="$D/state.txt" PRINTPROBE_EXE="$D/PrintProbe.exe" stubs/printprobe
-    wait_for 60 win "*프린터 목록*"
-}
+prepare() { D=$T/$1; cp -r build "$D"; rm -rf "$D/logs"; state "$@"; } # a fresh copy of the build
+start() { launch "$D/out.log" env SPOOLER_STATE="$D/state.txt" PRINTPROBE_EXE="$D/PrintProbe.exe" stubs/printprobe "$@"; }
+app() { prepare "$@"; start; wait_for 60 win "*프린터 목록*"; } # app NAME STATE-LINES...: the main window
 audit() { wait_for 20 grep -q "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
 no_audit() { lacks "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
 audit_data() { # audit_data KIND EXPRESSION: the Python expression over the last KIND entry's data (d)
@@ -166,6 +166,60 @@ discover_shares() { # job 17
     json "$D/bad.json" 'd["Printers"] == [] and "IPv4" in d["Error"]'
 }
 
+# Connection.ps1 through the PowerShell stand-in (stubs/WindowsPowerShell, stubs/PrintManagement).
+SHARE="share|192.0.2.10|Counter|Counter Driver" PORT="port|USB001"
+saved_target() { # saved_target KIND SHARE-PATH ADDRESS DRIVER AUTOCONNECT: printer-target.json
+    printf '{"Kind":"%s","SharePath":"%s","Address":"%s","Port":9100,"Driver":"%s","QueueName":"ObviNix RAW","AutoConnect":%s}' "$@" > "$D/printer-target.json"
+}
+connected_line() { wait_for 60 win "*장치확인 | 대상 연결과 큐 조회를 확인했습니다*"; }
+count() { grep -c "$1" "$2" || true; }
+audits() { [ "$(cat "$D"/logs/probe-*.jsonl | count "\"kind\":\"$1\"" -)" -eq "$2" ]; } # audits KIND N
+connections_inspect() { # job 16
+    state inventory 'printer|\\192.0.2.10\Counter|Counter Driver|\\192.0.2.10\Counter|0' \
+        "printer|Raw Printer|HP Universal|IP_192.0.2.30|0" "port|IP_192.0.2.30|192.0.2.30|9100|1||false" \
+        "printer|Lpr Printer|HP Universal|LPR_192.0.2.31|0" "port|LPR_192.0.2.31|192.0.2.31|515|2|PRINT|true"
+    SPOOLER_STATE=$D/state.txt timeout 120 stubs/printprobe --connections-inspect "$D/out.json"
+    json "$D/out.json" '[(p["Name"], p["SharePath"], p["Address"], p["Port"], p["Protocol"], p["PortKnown"], p["LprQueue"], p["LprByteCounting"]) for p in d] == [(r"\\192.0.2.10\Counter", r"\\192.0.2.10\Counter", "", 0, 0, True, "", False), ("Raw Printer", "", "192.0.2.30", 9100, 1, True, "", False), ("Lpr Printer", "", "192.0.2.31", 515, 2, True, "PRINT", True)]'
+}
+connect_shared_target() { # job 10: typed share, created once, selected; connecting again reuses it
+    app shared "$PRINTER|0" "$PORT" "$SHARE"; act "대상 설정·없을 때 연결" win "대상 프린터 설정"
+    press '\\카운터PC\프린터공유이름' 50 8; xdotool key End shift+Home; xdotool type '\\192.0.2.10\Counter'
+    press "설정 저장 후 확인·연결"; connected_line
+    json "$D/printer-target.json" 'd["Kind"] == "Shared" and d["SharePath"] == r"\\192.0.2.10\Counter"'
+    act "대상 설정·없을 때 연결" win "대상 프린터 설정"; press "설정 저장 후 확인·연결"
+    wait_for 60 audits connection-result 2; audits connection-create-intent 1; [ "$(count '^printer|\\' "$D/state.txt")" -eq 1 ]
+    press "*큐 보류 해제 상태 · 대기 0건*" 1060 50; wait_for 20 win '*"Name":"\\\\192.0.2.10\\Counter","Driver":"Counter Driver"*' # selected
+}
+connect_raw_target() { # job 10: a saved RAW target with AutoConnect false, saved again with it on
+    prepare raw "$PRINTER|0" "$PORT" "driver|HP Universal"; saved_target Tcp "" 192.0.2.30 "HP Universal" false
+    start; wait_for 60 win "*자동 연결이 꺼져 있습니다*"
+    act "대상 설정·없을 때 연결" win "대상 프린터 설정"; press "다음 실행부터 저장한 대상 자동 확인·없을 때만 연결"
+    press "설정 저장 후 확인·연결"; connected_line
+    grep -qx "printer|ObviNix RAW|HP Universal|ObviNix_192.0.2.30_9100|0" "$D/state.txt"
+    grep -qx "port|ObviNix_192.0.2.30_9100|192.0.2.30|9100|1||false" "$D/state.txt"; json "$D/printer-target.json" 'd["AutoConnect"]'
+}
+missing_driver() { # job 10: a driver that is not installed: connection-create-failed, no retry
+    prepare nodriver "$PRINTER|0" "$PORT"; saved_target Tcp "" 192.0.2.30 "Missing Driver" false; start
+    act "대상 설정·없을 때 연결" win "대상 프린터 설정"; press "설정 저장 후 확인·연결"
+    wait_for 60 win "*실패 | 연결 확인 작업에 오류가 발생했습니다*"; audit connection-create-failed
+    audits connection-create-intent 1; lacks "ObviNix RAW" "$D/state.txt"
+}
+empty_share_refused() { # job 10: the dialog refuses an empty share path and saves nothing
+    app noshare "$PRINTER|0" "$SHARE"; act "대상 설정·없을 때 연결" win "대상 프린터 설정"
+    press '\\카운터PC\프린터공유이름' 50 8; xdotool key End shift+Home BackSpace
+    press "설정 저장 후 확인·연결"; refused; win "*초안 유지*"; [ ! -e "$D/printer-target.json" ]; no_audit connection-create-intent
+}
+auto_connect_at_start() { # job 10: a saved target with AutoConnect true connects at start
+    prepare auto "$PRINTER|0" "$SHARE"; saved_target Shared '\\\\192.0.2.10\\Counter' "" "" true; start
+    connected_line; grep -qF 'printer|\\192.0.2.10\Counter|' "$D/state.txt"
+}
+settings_console() { # job 14: --settings refuses an invalid target, keeps the draft, then saves
+    prepare settings; start --settings; press '\\카운터PC\프린터공유이름' 50 8; xdotool key End shift+Home; xdotool type printer
+    press "로컬 설정 저장"; refused; win "*초안 유지*"; [ ! -e "$D/printer-target.json" ]
+    press "공유 프린터" 50 48; xdotool key End shift+Home; xdotool type '\\192.0.2.10\Counter'; press "로컬 설정 저장"
+    wait_for 30 ended $APP; wait $APP; json "$D/printer-target.json" 'd["SharePath"] == r"\\192.0.2.10\Counter"'
+}
+
 check "--self-test" self_test
 check "--settings-test" settings_test
 check "--revision-test" revision_test
@@ -185,6 +239,13 @@ check "refusals before a session" refusals_before_start
 check "refusals in a session" refusals_in_session
 check "--inspect" inspect
 check "--discover-shares" discover_shares
+check "--connections-inspect" connections_inspect
+check "connect a shared target, then reuse it" connect_shared_target
+check "connect a RAW target with an installed driver" connect_raw_target
+check "a driver that is not installed" missing_driver
+check "an empty share path is refused" empty_share_refused
+check "automatic connect at start" auto_connect_at_start
+check "--settings" settings_console
 
 echo "$PASS passed, $FAIL failed"
 [ $FAIL -eq 0 ]
