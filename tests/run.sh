@@ -39,8 +39,9 @@ json() { # json FILE EXPRESSION: fails unless the Python expression over the fil
 }
 lacks() { ! grep -q "$@"; }
 ended() { ! kill -0 "$1" 2>/dev/null; }
-connected() { # the process ended, or it (or its child) holds a socket: its X connection
-    ! kill -0 "$1" 2>/dev/null || ls -l "/proc/$1/fd" /proc/$(pgrep -P "$1" || echo 0)/fd 2>/dev/null | grep -q "socket:"
+connected() { # the process ended, or a mono process holds a socket: its X connection
+    local p; ended "$1" && return 0
+    for p in $(pgrep -x mono); do ls -l "/proc/$p/fd" 2>/dev/null | grep -q "socket:" && return 0; done; return 1
 }
 launch() { # launch LOG COMMAND...: starts it in the background and waits for its X connection;
     # Xvfb now and then refuses a client that connects while another does, so it tries again.
@@ -78,7 +79,7 @@ job_line() { echo "job|Test Printer|$1|doc$1.pdf|kim|${2:-0}|3|4096|2026-12-14T1
 add_job() { flock "$D/state.txt" sh -c "echo '$(job_line "$@")' >> '$D/state.txt'"; }
 state() { D=$T/$1; shift; mkdir -p "$D"; printf '%s\n' "$@" > "$D/state.txt"; }
 prepare() { D=$T/$1; cp -r build "$D"; rm -rf "$D/logs"; state "$@"; } # a fresh copy of the build
-start() { launch "$D/out.log" env SPOOLER_STATE="$D/state.txt" PRINTPROBE_EXE="$D/PrintProbe.exe" stubs/printprobe "$@"; }
+start() { launch "$D/out.log" env SPOOLER_STATE="$D/state.txt" PRINTPROBE_EXE="$D/PrintProbe.exe" ${NETWORK:-} stubs/printprobe "$@"; }
 app() { prepare "$@"; start; wait_for 60 win "*프린터 목록*"; } # app NAME STATE-LINES...: the main window
 audit() { wait_for 20 grep -q "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
 no_audit() { lacks "\"kind\":\"$1\"" "$D"/logs/probe-*.jsonl; }
@@ -220,6 +221,26 @@ settings_console() { # job 14: --settings refuses an invalid target, keeps the d
     wait_for 30 ended $APP; wait $APP; json "$D/printer-target.json" 'd["SharePath"] == r"\\192.0.2.10\Counter"'
 }
 
+# The test hosts of stubs/testnet: a printer host on 10.77.0.10 (9100, 445) and .11 (515, 631).
+network_scan() { # job 18
+    state scan "$PRINTER|0"; export SPOOLER_STATE=$D/state.txt
+    timeout 120 stubs/testnet stubs/printprobe --network-scan 10.77.0.20 10.77.0.5 10.77.0.15 "$D/scan.json"
+    json "$D/scan.json" 'd["CheckedHosts"] == 11 and not d["Cancelled"] and sorted((p["Kind"], p["Address"], p["SharePath"]) for p in d["Printers"]) == [("Ipp", "10.77.0.11", ""), ("Lpr", "10.77.0.11", ""), ("Shared", "10.77.0.10", r"\\10.77.0.10\Counter"), ("Shared", "10.77.0.10", r"\\10.77.0.10\Office"), ("Tcp", "10.77.0.10", "")]'
+    launch "$D/out.log" stubs/testnet stubs/printprobe --network-scan 10.77.0.20 10.77.1.1 10.77.1.5 "$D/outside.json"
+    wait_for 60 win "작업 결과"; press Yes; wait_for 20 win "*ArgumentException: 선택한 어댑터와 같은 서브넷만*"; [ ! -e "$D/outside.json" ]
+}
+result_row() { press 10.77.0.1 -400 $((230 + 17 * $1)); } # result_row N: the Nth result, from 0
+network_search_dialog() { # job 11: range, stop, results, an IPP row, a shared row connected
+    prepare search "$PRINTER|0"; NETWORK=stubs/testnet start; wait_for 60 win "*프린터 목록*"
+    act "같은 네트워크 검색" win "같은 네트워크 프린터 검색"; win 10.77.0.1; win 10.77.0.254
+    press "네트워크 검색"; press "중지"; wait_for 60 win "*취소 | 검색 중지 확인*"
+    press "네트워크 검색"; wait_for 60 win "*완료 | 검색 조회 종료 · 발견 5건*"
+    json "$(ls -t "$D"/logs/discovery/scan-*.json | head -n1)" '[p["Kind"] for p in d["Printers"]] == ["Shared", "Shared", "Tcp", "Ipp", "Lpr"]'
+    result_row 3; press "선택한 프린터 사용"; sleep 1; no_win "대상 프린터 설정"
+    result_row 0; press "선택한 프린터 사용"; wait_for 20 win '\\10.77.0.10\*'
+    press "설정 저장 후 확인·연결"; connected_line; grep -qF 'printer|\\10.77.0.10\' "$D/state.txt"
+}
+
 check "--self-test" self_test
 check "--settings-test" settings_test
 check "--revision-test" revision_test
@@ -246,6 +267,8 @@ check "a driver that is not installed" missing_driver
 check "an empty share path is refused" empty_share_refused
 check "automatic connect at start" auto_connect_at_start
 check "--settings" settings_console
+check "--network-scan" network_scan
+check "network search in the main window" network_search_dialog
 
 echo "$PASS passed, $FAIL failed"
 [ $FAIL -eq 0 ]
