@@ -26,7 +26,6 @@ static class Net48Extensions
         /// </summary>
         public string PlaceholderText
         {
-            get => box.Controls.OfType<Label>().FirstOrDefault()?.Text ?? "";
             set
             {
                 var cue = new Label { Text = value, AutoSize = true, Enabled = false, Location = new Point(2, 2) };

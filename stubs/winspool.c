@@ -113,9 +113,9 @@ static Line *printer(const char *name)
 
 static char *utf8(const WCHAR *s)
 {
-    char *out = malloc(1), *o; size_t n = 0;
+    size_t n = 0;
     for (const WCHAR *p = s; p && *p; p++) n += 4;
-    out = realloc(out, n + 1); o = out;
+    char *out = malloc(n + 1), *o = out;
     for (; s && *s; s++) {
         uint32_t c = *s;
         if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) c = 0x10000 + ((c - 0xD800) << 10) + (*++s - 0xDC00);
