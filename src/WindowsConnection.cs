@@ -19,7 +19,7 @@ public sealed class WindowsConnection : IConnectionBackend
     {
         QueueState state = new NativePrinter(name).Read();
         // Any one of these status bits set rejects the existing queue. Other bits are ignored.
-        const uint bad = 0x2 | 0x8 | 0x10 | 0x40 | 0x80 | 0x100 | 0x800000;
+        const uint bad = 0x2 | 0x8 | 0x10 | 0x40 | 0x80 | 0x1000 | 0x800000;
         if ((state.Status & bad) != 0)
             throw new IOException($"프린터가 오류·오프라인·사용 불가 상태를 보고했습니다. 상태 값 {state.Status}");
     }

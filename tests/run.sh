@@ -213,6 +213,9 @@ empty_share_refused() { # job 10: the dialog refuses an empty share path and sav
 auto_connect_at_start() { # job 10: a saved target with AutoConnect true connects at start
     prepare auto "$PRINTER|0" "$SHARE"; saved_target Shared '\\\\192.0.2.10\\Counter' "" "" true; start
     connected_line; grep -qF 'printer|\\192.0.2.10\Counter|' "$D/state.txt"
+    # at the next starts, the connection reports I/O activity (0x100): reused; not available (0x1000): not
+    again() { pkill -f "$D/"; wait_for 20 ended $APP; sed -i "s/^\(printer|\\\\\\\\.*|\)[0-9x]*\$/\1$1/" "$D/state.txt"; start; }
+    again 0x100; connected_line; again 0x1000; wait_for 60 win "*확인대기 | 기존 연결은 찾았지만 상태 조회에 실패*"
 }
 settings_console() { # job 14: --settings refuses an invalid target, keeps the draft, then saves
     prepare settings; start --settings; press '\\카운터PC\프린터공유이름' 50 8; xdotool key End shift+Home; xdotool type printer
