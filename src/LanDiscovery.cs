@@ -107,11 +107,15 @@ sealed class DiscoveryDialog : Form
             }), cancel.Token);
             foreach (var printer in report.Printers) Add(printer);
             errors.Text = "자세히 보기 · 진단 조회 결과" + Environment.NewLine + UserResult.SafeDetail(string.Join(Environment.NewLine, report.Diagnostics));
-            var directory = Path.Combine(AppContext.BaseDirectory, "logs", "discovery"); Directory.CreateDirectory(directory);
             // The timestamp plus a GUID keeps two scans in the same second from overwriting each
-            // other's log. If this write throws, the catch below reports the scan as failed
-            // although results are already listed.
-            File.WriteAllText(Path.Combine(directory, $"scan-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.json"), System.Text.Json.JsonSerializer.Serialize(report, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            // other's log. A folder that cannot be written only adds a note to the details; the
+            // scan's results and diagnostics stand.
+            try
+            {
+                var directory = Path.Combine(AppContext.BaseDirectory, "logs", "discovery"); Directory.CreateDirectory(directory);
+                File.WriteAllText(Path.Combine(directory, $"scan-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.json"), System.Text.Json.JsonSerializer.Serialize(report, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { errors.Text += Environment.NewLine + "검색 기록 저장 실패: " + UserResult.SafeDetail(error.Message); }
             // Cancelled takes precedence over partial, and partial over complete, when any
             // diagnostic was recorded.
             ShowProgress(UserResult.Now(report.Cancelled ? "취소" : report.Diagnostics.Length > 0 ? "일부완료" : "완료", $"검색 {(report.Cancelled ? "중지 확인" : "조회 종료")} · 발견 {report.Printers.Length}건 · 조회 오류 {report.Diagnostics.Length}건; 실제 장치 출력은 미확인입니다. 오류가 있으면 네트워크·권한을 확인하세요.", "조회 시각"));

@@ -242,6 +242,9 @@ network_search_dialog() { # job 11: range, stop, results, an IPP row, a shared r
     result_row 3; press "선택한 프린터 사용"; sleep 1; no_win "대상 프린터 설정"
     result_row 0; press "선택한 프린터 사용"; wait_for 20 win '\\10.77.0.10\*'
     press "설정 저장 후 확인·연결"; connected_line; grep -qF 'printer|\\10.77.0.10\' "$D/state.txt"
+    # a log folder that cannot be written: the share lookup fails, the scan's results still stand
+    rm -r "$D/logs/discovery"; touch "$D/logs/discovery"; act "같은 네트워크 검색" win "같은 네트워크 프린터 검색"
+    press "네트워크 검색"; wait_for 60 win "*일부완료 | 검색 조회 종료 · 발견 3건 · 조회 오류 1건*"
 }
 
 check "--self-test" self_test
