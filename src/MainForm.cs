@@ -160,9 +160,10 @@ internal sealed class MainForm : Form
             catch (Exception failure)
             {
                 UserResult.ShowError(this, failure, "로그 생성 실패 · 프린터 제어 시작 안 함");
-                // If log creation or the first printer load fails, every button stays disabled. No
-                // printer control runs without an audit session.
+                // If log creation or the first printer load fails, every button stays disabled and
+                // the saved target is not connected. No printer control runs without an audit session.
                 foreach (var item in actions) item.Enabled = false;
+                return;
             }
             // The saved target is read only when the audit exists and the config file is present.
             // Connecting needs an audit.
