@@ -78,7 +78,8 @@ public sealed class NetworkDiscovery(INetworkProbe probe)
                 }
                 catch (OperationCanceledException) { throw; }
                 catch (Exception e) { notes.Add($"{host}: {e.Message}"); }
-                finally { var current = Interlocked.Increment(ref checkedHosts); progress?.Report($"{current}/{hosts.Length} 주소 확인 · 발견 {found.Count}건 · 공유 조회 오류 {notes.Count}건"); }
+                // A cancelled host rethrows above, so only finished hosts are counted.
+                var current = Interlocked.Increment(ref checkedHosts); progress?.Report($"{current}/{hosts.Length} 주소 확인 · 발견 {found.Count}건 · 공유 조회 오류 {notes.Count}건");
             });
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
