@@ -68,7 +68,7 @@ internal static class SettingsTests
                 try { a.Save(target with { QueueName = "blocked write" }); throw new Exception("Locked replacement accepted"); }
                 catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { }
             }
-            Assert(File.ReadAllText(a.SettingsPath) == before && a.Read() == target && !File.Exists(Path.Combine(b.Root, "printer-target.json.tmp")));
+            Assert(File.ReadAllText(a.SettingsPath) == before && a.Read() == target && !Directory.EnumerateFiles(a.Root, "printer-target.json.*.tmp").Any());
         });
         name("corrupt file read never overwrites", () => {
             var misc = new PrinterSettings(Path.Combine(root, "corrupt")); Directory.CreateDirectory(misc.Root);
