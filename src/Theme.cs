@@ -108,7 +108,12 @@ internal static class SettingsTheme
     }
 
     /// <summary>
-    /// One shared ToolTip serves every control for the life of the process.
+    /// One shared ToolTip serves every control for the life of the process. A disposed control is
+    /// taken off it, so it does not keep closed dialogs alive.
     /// </summary>
-    public static void Hint(Control control, string text) => Hints.SetToolTip(control, text);
+    public static void Hint(Control control, string text)
+    {
+        Hints.SetToolTip(control, text);
+        control.Disposed += (_, _) => Hints.SetToolTip(control, null);
+    }
 }
