@@ -26,18 +26,18 @@ internal static class SettingsTests
         var target = new PrinterTarget("Lpr", "", "192.0.2.20", 515, "test driver", "test queue", false, "PRINT", true);
         // Runs one check and records it. Every exception counts as a failure, so one broken check
         // never stops the ones after it.
-        void name(string name, Action run)
+        void Check(string name, Action run)
         {
             try { run(); results.Add(new { name, passed = true }); }
             catch (Exception ex) { failed++; results.Add(new { name, passed = false, error = ex.Message }); }
         }
-        name("EXE root default", () => Assert(PrinterSettings.Local().SettingsPath == Path.Combine(AppContext.BaseDirectory, "printer-target.json")));
-        name("missing settings not created by read", () => { Assert(a.Read() == null && !File.Exists(a.SettingsPath)); });
+        Check("EXE root default", () => Assert(PrinterSettings.Local().SettingsPath == Path.Combine(AppContext.BaseDirectory, "printer-target.json")));
+        Check("missing settings not created by read", () => { Assert(a.Read() == null && !File.Exists(a.SettingsPath)); });
         // Covers all three kinds: Lpr with a queue, Shared with a share path, and Tcp with the
         // Lpr-only fields cleared.
         var cases = new[] { target, new PrinterTarget("Shared", @"\\COUNTER\Printer", "", 9100, "", "", false, "", false),
             target with { Kind = "Tcp", Port = 9100, LprQueue = "", LprByteCounting = false } };
-        foreach (var value in cases) name(value.Kind + " existing JSON roundtrip", () =>
+        foreach (var value in cases) Check(value.Kind + " existing JSON roundtrip", () =>
         {
             a.Save(value); Assert(new PrinterSettings(a.Root).Read() == value);
         });
@@ -46,12 +46,12 @@ internal static class SettingsTests
         a.Save(target);
         // The store is built from an absolute root, so its reads must not follow the working
         // directory. The finally block restores it even on failure.
-        name("different CWD cannot redirect config", () => { var old = Environment.CurrentDirectory; try { Environment.CurrentDirectory = b.Root; Assert(new PrinterSettings(a.Root).Read() == target); } finally { Environment.CurrentDirectory = old; } });
-        name("separate installation settings", () => { b.Save(target with { QueueName = "second installation" }); Assert(a.Read() == target && b.Read()!.QueueName == "second installation"); });
+        Check("different CWD cannot redirect config", () => { var old = Environment.CurrentDirectory; try { Environment.CurrentDirectory = b.Root; Assert(new PrinterSettings(a.Root).Read() == target); } finally { Environment.CurrentDirectory = old; } });
+        Check("separate installation settings", () => { b.Save(target with { QueueName = "second installation" }); Assert(a.Read() == target && b.Read()!.QueueName == "second installation"); });
         // The variable is set to the other installation's folder, so reading from it would break
         // the equality with target.
-        name("managed environment cannot redirect local root", () => { string? oldSettingsDir = Environment.GetEnvironmentVariable("ETC_SETTINGS_DIR"); try { Environment.SetEnvironmentVariable("ETC_SETTINGS_DIR", b.Root); Assert(a.Read() == target && PrinterSettings.Local().Root == Path.GetFullPath(AppContext.BaseDirectory)); } finally { Environment.SetEnvironmentVariable("ETC_SETTINGS_DIR", oldSettingsDir); } });
-        name("invalid draft preserves existing settings", () => {
+        Check("managed environment cannot redirect local root", () => { string? oldSettingsDir = Environment.GetEnvironmentVariable("ETC_SETTINGS_DIR"); try { Environment.SetEnvironmentVariable("ETC_SETTINGS_DIR", b.Root); Assert(a.Read() == target && PrinterSettings.Local().Root == Path.GetFullPath(AppContext.BaseDirectory)); } finally { Environment.SetEnvironmentVariable("ETC_SETTINGS_DIR", oldSettingsDir); } });
+        Check("invalid draft preserves existing settings", () => {
             string before = File.ReadAllText(a.SettingsPath);
             // The generic exception thrown after an accepted save does not match the
             // ArgumentException catch, so it escapes and fails the check.
@@ -59,7 +59,7 @@ internal static class SettingsTests
             catch (ArgumentException) { }
             Assert(File.ReadAllText(a.SettingsPath) == before);
         });
-        name("locked destination preserves original and root", () => {
+        Check("locked destination preserves original and root", () => {
             string before = File.ReadAllText(a.SettingsPath);
             // FileShare.Read blocks other writers while this stream is open, so replacing the file
             // has to fail with an IO or access error.
@@ -70,19 +70,19 @@ internal static class SettingsTests
             }
             Assert(File.ReadAllText(a.SettingsPath) == before && a.Read() == target && !Directory.EnumerateFiles(a.Root, "printer-target.json.*.tmp").Any());
         });
-        name("corrupt file read never overwrites", () => {
+        Check("corrupt file read never overwrites", () => {
             var misc = new PrinterSettings(Path.Combine(root, "corrupt")); Directory.CreateDirectory(misc.Root);
             File.WriteAllText(misc.SettingsPath, "{bad json");
             try { misc.Read(); throw new Exception("Corrupt JSON accepted"); }
             catch (JsonException) { }
             Assert(File.ReadAllText(misc.SettingsPath) == "{bad json");
         });
-        name("console opens with visible own paths without core", () => {
+        Check("console opens with visible own paths without core", () => {
             using var dialog = new TargetDialog(target, _ => Task.CompletedTask, a.SettingsPath, false);
             Assert(dialog.DraftTarget == target);
             Assert(Walk(dialog).OfType<TextBox>().Any(t => t.ReadOnly && t.Text.Contains(a.SettingsPath)));
         });
-        name("write denied retains dialog and full draft then retry", () => {
+        Check("write denied retains dialog and full draft then retry", () => {
             bool deny = true;
             // The first save is denied. The dialog must stay open with no committed Target and the
             // full draft kept. A retry after clearing the flag must then write to disk.
@@ -91,7 +91,7 @@ internal static class SettingsTests
             Assert(dialog.DialogResult == DialogResult.None && dialog.Target == null && dialog.DraftTarget == target && dialog.DraftState.Contains("초안 유지"));
             deny = false; Assert(dialog.SaveDraftAsync(false).GetAwaiter().GetResult() && dialog.Target == target && new PrinterSettings(a.Root).Read() == target);
         });
-        name("invalid console input cannot commit", () => {
+        Check("invalid console input cannot commit", () => {
             int calls = 0;
             // An Lpr draft with an empty queue must be rejected before the save callback runs, so
             // calls stays 0.
@@ -99,7 +99,7 @@ internal static class SettingsTests
             Assert(!dialog.SaveDraftAsync(false).GetAwaiter().GetResult() && calls == 0 && dialog.DialogResult == DialogResult.None);
         });
         void compatibility(string label, string json, Action<PrinterTarget?> verify, bool reject = false) =>
-            name(label, () =>
+            Check(label, () =>
             {
                 // Each compatibility case gets its own folder, so the file count below only sees
                 // this case's file.
@@ -145,7 +145,7 @@ internal static class SettingsTests
             compatibility("invalid content rejected without replacement: " + invalid, invalid, _ => { }, true);
         // Saving over a file with unknown fields must keep them unchanged, including nested
         // objects, empty lists and nulls.
-        name("explicit save preserves unknown nested fields lists and null", () => {
+        Check("explicit save preserves unknown nested fields lists and null", () => {
             string fixture = Path.Combine(root, "future-fields"); Directory.CreateDirectory(fixture);
             var store = new PrinterSettings(fixture);
             File.WriteAllText(store.SettingsPath, "{\"Kind\":\"Shared\",\"SharePath\":\"\\\\\\\\fixture\\\\printer\",\"FutureObject\":{\"enabled\":false,\"count\":0},\"FutureList\":[],\"FutureNull\":null}");
