@@ -22,7 +22,7 @@ public sealed class PrinterSettings
     string? baseline;
     bool baselineKnown;
 
-    /// <summary>대상 설정을 읽고 조화된 저장에 쓸 기준 계보를 보관합니다.</summary>
+    /// <summary>대상 설정을 읽고, 다음 저장이 그 사이의 다른 변경을 덮어쓰지 않도록 비교할 기준을 보관합니다.</summary>
     public PrinterTarget? Read()
     {
         // A missing file still counts as a known baseline of null, so a later Save fails if
